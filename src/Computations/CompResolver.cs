@@ -22,7 +22,7 @@ namespace MapSim.Computations
 
 		static Computation Compile(Expression e)
 		{
-			Computation[] args = Array.ConvertAll(e.Args ?? new Expression[0], CompResolver.Compile);
+			Computation[] args = Array.ConvertAll(e.Args, CompResolver.Compile);
 			switch (e.Kind)
 			{
 				case 'n': return (v, random) => e.Value;

@@ -36,7 +36,7 @@ namespace MapSim.Syntacsis
 		public char Kind;
 		public double Value;
 		public string Name;
-		public Expression[] Args;
+		public Expression[] Args = new Expression[0];
 		public MethodInfo Method;
 		// Index of the unit that a variable names, bound by the compiler.
 		public int Index;
@@ -44,7 +44,7 @@ namespace MapSim.Syntacsis
 		public IEnumerable<Expression> GetNodes()
 		{
 			yield return this;
-			foreach (Expression arg in this.Args ?? new Expression[0])
+			foreach (Expression arg in this.Args)
 				foreach (Expression node in arg.GetNodes())
 					yield return node;
 		}
