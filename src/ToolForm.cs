@@ -292,10 +292,16 @@ namespace MapSim.WinForms
 					ctx.Randomness = GetRandomness(this.rndBox.SelectedIndex);
 
 					TextWriter writer = new StreamWriter(this.runDlg.OpenFile(), Encoding.UTF8);
-					// Iterates the whole simulation on the UI thread, so the window does not
-					// respond until the CSV is finished.
-					WritingIterator.Iterate(model.Simulate(ctx), writer);
-					writer.Close();
+					try
+					{
+						// Iterates the whole simulation on the UI thread, so the window does not
+						// respond until the CSV is finished.
+						WritingIterator.Iterate(model.Simulate(ctx), writer);
+					}
+					finally
+					{
+						writer.Close();
+					}
 				}
 			}
 			catch (SyntacticException se)
