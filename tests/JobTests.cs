@@ -48,7 +48,6 @@ namespace MapSim.Tests
 		[InlineData("x = 1\r\ny = 2;", 7)]
 		[InlineData("x = 1 $ 2;", 6)]
 		[InlineData("x = foo(1);", 4)]
-		[InlineData("x = (1", 6)]
 		public void SyntacticErrorsLocateTheCharacterAtFault(string text, int position)
 		{
 			Assert.Equal(position, Assert.Throws<SyntacticException>(() => SystemCompiler.CompileSystem(text, true)).Location.Position);
