@@ -45,26 +45,25 @@ namespace MapSim.WinForms
 			this.runDlg = new SaveFileDialog();
 			this.runDlg.Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*";
 			
-			int Dim_W = 0;
 			this.methodLabel = new Label();
-			this.methodLabel.Location = new Point(8 + Dim_W, 24);
+			this.methodLabel.Location = new Point(8, 24);
 			this.methodLabel.Text = "Method: ";
 			this.methodLabel.AutoSize = true;
 			
 			this.methodBox = new ComboBox();
-			this.methodBox.Bounds = new Rectangle(56 + Dim_W, 21, 136, 21);
+			this.methodBox.Bounds = new Rectangle(56, 21, 136, 21);
 			this.methodBox.DropDownStyle = ComboBoxStyle.DropDownList;
 			this.methodBox.Items.AddRange(new Object[] { "Euler", "2nd order Runge-Kutta", "4th order Runge-Kutta" });
 			// Index 2 selects fourth order Runge-Kutta, so it is the default method.
 			this.methodBox.SelectedIndex = 2;
 
 			this.rndLabel = new Label();
-			this.rndLabel.Location = new Point(216 + Dim_W, 24);
+			this.rndLabel.Location = new Point(216, 24);
 			this.rndLabel.Text = "Randomness: ";
 			this.rndLabel.AutoSize = true;
 			
 			this.rndBox = new ComboBox();
-			this.rndBox.Bounds = new Rectangle(288 + Dim_W, 21, 136, 21);
+			this.rndBox.Bounds = new Rectangle(288, 21, 136, 21);
 			this.rndBox.DropDownStyle = ComboBoxStyle.DropDownList;
 			this.rndBox.Items.AddRange(new Object[] { "Simple", "Strong" });
 			this.rndBox.SelectedIndex = 0;
