@@ -173,8 +173,7 @@ namespace MapSim.WinForms
 				
 				CodeCompileUnit unit = CompGenerator.Generate(system.Domain);
 				
-				CodeDomProvider provider = new Microsoft.CSharp.CSharpCodeProvider();
-				CodeDomProvider codeProvider = provider;
+				CodeDomProvider codeProvider = new Microsoft.CSharp.CSharpCodeProvider();
 
 				MemoryStream ostream = new MemoryStream();
 				TextWriter writer = new IndentedTextWriter(new StreamWriter(ostream), "\t");
